@@ -1,0 +1,171 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading.Tasks;
+
+namespace Rabbit.HackRF;
+
+/// <summary>
+/// One unit as reported by hackrf_info; properties are filled only by GetAllDevice from that tool's
+/// text lines.
+/// </summary>
+public class HackRFDevice
+{
+	public int Index { get; private set; }
+	public string SerialNumber { get; private set; }
+	/// <summary>
+	/// An empty serial is read as busy, since the serial line is only printed for a unit the tool
+	/// could open.
+	/// </summary>
+	public bool IsBusy => string.IsNullOrEmpty(SerialNumber);
+	public string BoardId { get; private set; }
+	public string FirmwareVersion { get; private set; }
+	public Version FirmwareVersionValue { get; private set; }
+	/// <summary>
+	/// FirmwareVersionValue holds the API version, not the firmware string, so 1.06 here is the API
+	/// level at which sweeping is allowed.
+	/// </summary>
+	public bool IsSupportSweep
+	{
+		get
+		{
+			if (FirmwareVersionValue != null && FirmwareVersionValue >= Version.Parse("1.06"))
+			{
+				return true;
+			}
+			return false;
+		}
+	}
+
+	public bool IsNeedToUpdate
+	{
+		get
+		{
+			if (FirmwareVersionValue != null && FirmwareVersionValue < Version.Parse("1.08"))
+			{
+				return true;
+			}
+			return false;
+		}
+	}
+
+	public string PartIdNumber { get; private set; }
+	public string HardwareRevision { get; private set; }
+	public string HardwareInfo { get; private set; }
+
+	public string DeviceVersion => FirmwareVersion + " " + HardwareRevision;
+
+	/// <summary>
+	/// Returns an empty list when no "Found HackRF" line appears. Each "Index:" line starts a new
+	/// device and later lines fill it, so a field line before any index line throws on null.
+	/// </summary>
+	public static List<HackRFDevice> GetAllDevice()
+	{
+		List<HackRFDevice> list = new List<HackRFDevice>();
+		List<string> deviceInfo = GetDeviceInfo();
+		if (!deviceInfo.Any((string a) => a.StartsWith("Found HackRF")))
+		{
+			return list;
+		}
+		HackRFDevice hackRFDevice = null;
+		foreach (string item in deviceInfo)
+		{
+			if (item.StartsWith("Index:"))
+			{
+				hackRFDevice = new HackRFDevice();
+				// "Index: 2" splits to "2"; a malformed index line throws FormatException.
+				hackRFDevice.Index = int.Parse(item.Split(' ')[1]);
+				list.Add(hackRFDevice);
+			}
+			if (item.StartsWith("Serial number:"))
+			{
+				hackRFDevice.SerialNumber = item.Replace("Serial number: ", "");
+			}
+			if (item.StartsWith("Board ID Number:"))
+			{
+				hackRFDevice.BoardId = item.Replace("Board ID Number: ", "");
+			}
+			if (item.StartsWith("Firmware Version:"))
+			{
+				hackRFDevice.FirmwareVersion = item.Replace("Firmware Version: ", "");
+				// A line without "API:x.y" yields Version 0.0, which makes IsSupportSweep false
+				// and IsNeedToUpdate true.
+				hackRFDevice.FirmwareVersionValue = GetApiVersionFromString(item);
+			}
+			if (item.StartsWith("Part ID Number:"))
+			{
+				hackRFDevice.PartIdNumber = item.Replace("Part ID Number: ", "");
+			}
+			if (item.StartsWith("Hardware Revision:"))
+			{
+				hackRFDevice.HardwareRevision = item.Replace("Hardware Revision: ", "");
+			}
+			if (item.StartsWith("Hardware does:"))
+			{
+				hackRFDevice.HardwareInfo = item;
+			}
+		}
+		return list;
+	}
+
+	public static Task<List<HackRFDevice>> GetAllDeviceAsync()
+	{
+		return Task.Run(() => GetAllDevice());
+	}
+
+	private static Version GetApiVersionFromString(string input)
+	{
+		Match match = Regex.Match(input, "API:\\d+\\.\\d+");
+		if (match.Success)
+		{
+			string apiText = match.Value;
+			Match versionMatch = Regex.Match(apiText, "\\d+\\.\\d+");
+			if (versionMatch.Success)
+			{
+				return Version.Parse(versionMatch.Value);
+			}
+		}
+		return new Version();
+	}
+
+	/// <summary>
+	/// Reads stdout to its end, then kills the process; Kill on an already exited process may
+	/// throw.
+	/// </summary>
+	private static List<string> GetDeviceInfo()
+	{
+		List<string> list = new List<string>();
+		Process process = new Process();
+		process.StartInfo.FileName = "hackrf_info.exe";
+		process.StartInfo.UseShellExecute = false;
+		process.StartInfo.RedirectStandardOutput = true;
+		process.StartInfo.CreateNoWindow = true;
+		process.StartInfo.StandardOutputEncoding = Encoding.UTF8;
+		if (process.Start())
+		{
+			string item;
+			while ((item = process.StandardOutput.ReadLine()) != null)
+			{
+				list.Add(item);
+			}
+			process.Kill();
+		}
+		return list;
+	}
+
+	private async Task CheckDeviceWatcher()
+	{
+	}
+
+	public override string ToString()
+	{
+		if (IsBusy)
+		{
+			return $"The device is busy. Device: {Index}";
+		}
+		return $"Device: {Index} ({SerialNumber})";
+	}
+}
