@@ -143,6 +143,7 @@ public class HackRFSweep
 		}
 		if (process.Start())
 		{
+			process.BeginErrorReadLine();
 			process.PriorityBoostEnabled = true;
 			process.PriorityClass = ProcessPriorityClass.High;
 			isSweeping = true;
@@ -313,6 +314,8 @@ public class HackRFSweep
 			}
 			SweepCallback?.Invoke(numberSweeps, sweepData);
 			dataReceived++;
+			return;
 		}
+		throw new Exception("Hackrf_sweep. Process has terminated or the end of stream has reached.");
 	}
 }
