@@ -55,8 +55,7 @@ public static class Program
 		};
 		sweep.ErrorCallback = (object sender, Exception e) => Console.WriteLine(e.Message);
 		sweep.StoppedCallback = (object sender, EventArgs e) => stopped.Set();
-		// In binary mode StartSweep holds its caller until the sweep ends, so it runs on a worker.
-		Task.Run(() => sweep.StartSweep(config));
+		sweep.StartSweep(config);
 		Task.Run(() =>
 		{
 			if (Console.ReadLine() != null)

@@ -138,7 +138,7 @@ public class HackRFDevice
 	private static List<string> GetDeviceInfo()
 	{
 		List<string> list = new List<string>();
-		Process process = new Process();
+		using Process process = new Process();
 		process.StartInfo.FileName = "hackrf_info.exe";
 		process.StartInfo.UseShellExecute = false;
 		process.StartInfo.RedirectStandardOutput = true;

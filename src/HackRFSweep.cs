@@ -89,11 +89,10 @@ public class HackRFSweep
         {
 	        throw new ArgumentException("Please set Device.SweepCallback property");
         }
-        // Pads FFTSize so that FFTSize + 4 is a multiple of 8: 20 becomes 24 (28 is not, so it is
-        // bumped once, and the check is not repeated).
+        // Pads FFTSize up so that FFTSize + 4 is a multiple of 8: 24 becomes 28 and 30 becomes 36.
         if ((config.FFTSize + 4) % 8 != 0)
         {
-	        config.FFTSize += 4;
+	        config.FFTSize += 8 - (config.FFTSize + 4) % 8;
         }
         ReadAsBinary = config.BinaryData;
 		totalBytesRead = 0uL;
@@ -154,7 +153,7 @@ public class HackRFSweep
 				{
 					if (ReadAsBinary)
 					{
-						ProcessDataInBinaryView(config);
+						await Task.Run(() => ProcessDataInBinaryView(config));
 					}
 					else
 					{
@@ -188,6 +187,7 @@ public class HackRFSweep
 		try
 		{
 			process?.Kill();
+			process?.Dispose();
 			process = null;
 		}
 		catch (Exception)
@@ -204,7 +204,7 @@ public class HackRFSweep
 	private int ProcessDataInBinaryView(SweepConfig config)
 	{
 		int bytesRead = 0;
-		if (process != null && !process.HasExited && process.StandardOutput.BaseStream.Read(bufForLength, 0, bufForLength.Length) == bufForLength.Length)
+		if (process != null && process.StandardOutput.BaseStream.ReadAtLeast(bufForLength, bufForLength.Length, false) == bufForLength.Length)
 		{
 			totalBytesRead += 4uL;
 			uint recordLength = BitConverter.ToUInt32(bufForLength, 0);

@@ -61,17 +61,19 @@ public class HackRFTests
 	}
 
 	[Fact]
-	public async Task StopSweepEndsAnEndlessSweep()
+	public void StopSweepEndsAnEndlessSweep()
 	{
 		Environment.SetEnvironmentVariable("HACKRF_STUB_BOARDS", null);
 		SweepConfig config = new SweepConfig();
 		config.SweepRanges.Add(new SweepRange(100, 200));
 		Recorder run = new Recorder();
 		HackRFSweep sweep = run.Start(null, config);
+		// StartSweep gives its caller back while the binary sweep goes on.
+		Assert.True(run.Worker.Wait(5000));
 		Assert.True(SpinWait.SpinUntil(() => run.Data.Count > 0, 5000));
+		Assert.False(run.Stopped.IsSet);
 		sweep.StopSweep();
 		Assert.True(run.Stopped.IsSet);
-		await run.Worker.WaitAsync(TimeSpan.FromSeconds(5));
 	}
 
 	[Fact]
@@ -189,6 +191,8 @@ public class HackRFTests
 			HackRFSweep sweep = HackRFSweep.Create(serial);
 			sweep.SweepCallback = (ulong sweepNumber, SweepData data) =>
 			{
+				// A consumer that takes its time, so records are still waiting when the tool ends.
+				Thread.Sleep(10);
 				Numbers.Add(sweepNumber);
 				Data.Add(new SweepData { Low_edge = data.Low_edge, High_edge = data.High_edge, Powers = (float[])data.Powers.Clone() });
 			};
