@@ -64,51 +64,51 @@ public class HackRFDevice
 	/// </summary>
 	public static List<HackRFDevice> GetAllDevice()
 	{
-		List<HackRFDevice> list = new List<HackRFDevice>();
+		List<HackRFDevice> devices = new List<HackRFDevice>();
 		List<string> deviceInfo = GetDeviceInfo();
-		if (!deviceInfo.Any((string a) => a.StartsWith("Found HackRF")))
+		if (!deviceInfo.Any(line => line.StartsWith("Found HackRF")))
 		{
-			return list;
+			return devices;
 		}
 		HackRFDevice hackRFDevice = null;
-		foreach (string item in deviceInfo)
+		foreach (string line in deviceInfo)
 		{
-			if (item.StartsWith("Index:"))
+			if (line.StartsWith("Index:"))
 			{
 				hackRFDevice = new HackRFDevice();
 				// "Index: 2" splits to "2"; a malformed index line throws FormatException.
-				hackRFDevice.Index = int.Parse(item.Split(' ')[1]);
-				list.Add(hackRFDevice);
+				hackRFDevice.Index = int.Parse(line.Split(' ')[1]);
+				devices.Add(hackRFDevice);
 			}
-			if (item.StartsWith("Serial number:"))
+			if (line.StartsWith("Serial number:"))
 			{
-				hackRFDevice.SerialNumber = item.Replace("Serial number: ", "");
+				hackRFDevice.SerialNumber = line.Replace("Serial number: ", "");
 			}
-			if (item.StartsWith("Board ID Number:"))
+			if (line.StartsWith("Board ID Number:"))
 			{
-				hackRFDevice.BoardId = item.Replace("Board ID Number: ", "");
+				hackRFDevice.BoardId = line.Replace("Board ID Number: ", "");
 			}
-			if (item.StartsWith("Firmware Version:"))
+			if (line.StartsWith("Firmware Version:"))
 			{
-				hackRFDevice.FirmwareVersion = item.Replace("Firmware Version: ", "");
+				hackRFDevice.FirmwareVersion = line.Replace("Firmware Version: ", "");
 				// A line without "API:x.y" yields Version 0.0, which makes IsSupportSweep false
 				// and IsNeedToUpdate true.
-				hackRFDevice.FirmwareVersionValue = GetApiVersionFromString(item);
+				hackRFDevice.FirmwareVersionValue = GetApiVersionFromString(line);
 			}
-			if (item.StartsWith("Part ID Number:"))
+			if (line.StartsWith("Part ID Number:"))
 			{
-				hackRFDevice.PartIdNumber = item.Replace("Part ID Number: ", "");
+				hackRFDevice.PartIdNumber = line.Replace("Part ID Number: ", "");
 			}
-			if (item.StartsWith("Hardware Revision:"))
+			if (line.StartsWith("Hardware Revision:"))
 			{
-				hackRFDevice.HardwareRevision = item.Replace("Hardware Revision: ", "");
+				hackRFDevice.HardwareRevision = line.Replace("Hardware Revision: ", "");
 			}
-			if (item.StartsWith("Hardware does:"))
+			if (line.StartsWith("Hardware does:"))
 			{
-				hackRFDevice.HardwareInfo = item;
+				hackRFDevice.HardwareInfo = line;
 			}
 		}
-		return list;
+		return devices;
 	}
 
 	public static Task<List<HackRFDevice>> GetAllDeviceAsync()
@@ -137,7 +137,7 @@ public class HackRFDevice
 	/// </summary>
 	private static List<string> GetDeviceInfo()
 	{
-		List<string> list = new List<string>();
+		List<string> lines = new List<string>();
 		using Process process = new Process();
 		process.StartInfo.FileName = "hackrf_info.exe";
 		process.StartInfo.UseShellExecute = false;
@@ -146,14 +146,14 @@ public class HackRFDevice
 		process.StartInfo.StandardOutputEncoding = Encoding.UTF8;
 		if (process.Start())
 		{
-			string item;
-			while ((item = process.StandardOutput.ReadLine()) != null)
+			string line;
+			while ((line = process.StandardOutput.ReadLine()) != null)
 			{
-				list.Add(item);
+				lines.Add(line);
 			}
 			process.Kill();
 		}
-		return list;
+		return lines;
 	}
 
 	private async Task CheckDeviceWatcher()
