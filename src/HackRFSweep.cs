@@ -116,9 +116,9 @@ public class HackRFSweep
 		process.StartInfo.CreateNoWindow = true;
 		process.StartInfo.FileName = "hackrf_sweep.exe";
 		process.ErrorDataReceived += OnProcessErrorDataReceived;
-		foreach (SweepRange sweepRange2 in config.SweepRanges)
+		foreach (SweepRange sweepRange in config.SweepRanges)
 		{
-			process.StartInfo.Arguments += $"-f {sweepRange2.StartFrequencyInMhz}:{sweepRange2.EndFrequencyInMhz} ";
+			process.StartInfo.Arguments += $"-f {sweepRange.StartFrequencyInMhz}:{sweepRange.EndFrequencyInMhz} ";
 		}
 		process.StartInfo.Arguments += $"-w {fftBinWidth} -l {config.LNAGain} -g {config.VGAGain} -a {(config.AmpEnable ? 1 : 0)} -p {(config.AntPower ? 1 : 0)}";
 		if (deviceSerialNumber != null)
@@ -129,8 +129,7 @@ public class HackRFSweep
 			{
 				throw new ArgumentException("Invalid device serial number");
 			}
-			ProcessStartInfo startInfo = process.StartInfo;
-			startInfo.Arguments = startInfo.Arguments + " -d " + deviceSerialNumber;
+			process.StartInfo.Arguments += " -d " + deviceSerialNumber;
 		}
 		if (ReadAsBinary)
 		{
@@ -267,12 +266,12 @@ public class HackRFSweep
 			{
 				sweepData.High_edge = BitConverter.ToUInt64(record, 8);
 				Buffer.BlockCopy(record, 16, sweepData.Powers, binsPerRecord * 3 * 4, record.Length - 16);
-				sweepData.Step = (double)(sweepData.High_edge - sweepData.Low_edge) / (double)sweepData.Powers.Length;
+				sweepData.Step = (double)(sweepData.High_edge - sweepData.Low_edge) / sweepData.Powers.Length;
 				for (int i = 0; i < sweepData.Powers.Length; i++)
 				{
 					// Removes the applied gain: LNA 20, VGA 16, amp off and offset 0 subtract
 					// 20+16-26 = 10 dB from each bin.
-					sweepData.Powers[i] -= (float)config.LNAGain + (float)config.VGAGain + (float)(config.AmpEnable ? 10 : 0) - config.GainOffset - 26f;
+					sweepData.Powers[i] -= (float)config.LNAGain + config.VGAGain + (config.AmpEnable ? 10 : 0) - config.GainOffset - 26f;
 				}
 				// The same SweepData and Powers array are reused, so a callback that keeps them
 				// sees them overwritten.
